@@ -87,9 +87,8 @@ internal static class DrawingSetup
                 // RemoveInstalledFiles deletes. A running executable cannot delete its own file,
                 // so a temporary copy finishes the job and this process exits at once.
                 File.Copy(Application.ExecutablePath, cleanup);
-                var process = new ProcessStartInfo(cleanup,
-                    "--kaldirmayi-tamamla " + Process.GetCurrentProcess().Id) { UseShellExecute = false };
-                Process.Start(process);
+                Process.Start(new ProcessStartInfo(cleanup,
+                    "--kaldirmayi-tamamla " + Process.GetCurrentProcess().Id) { UseShellExecute = false });
                 return 0;
             }
             if (arguments.Length != 0)
@@ -120,8 +119,7 @@ internal static class DrawingSetup
                     foreach (string folder in ShortcutFolders())
                         CreateShortcut(folder, app);
                     Register(setup, app);
-                    var start = new ProcessStartInfo(app) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(app) };
-                    Process.Start(start);
+                    Process.Start(new ProcessStartInfo(app) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(app) });
                 }
                 finally { guard.ReleaseMutex(); }
             }
@@ -150,8 +148,8 @@ internal static class DrawingSetup
         Directory.CreateDirectory(temp);
         try
         {
-            using (Stream upload = Assembly.GetExecutingAssembly().GetManifestResourceStream("LandaNex.WindowsPayload.zip"))
-            using (var package = new ZipArchive(upload, ZipArchiveMode.Read))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("LandaNex.WindowsPayload.zip"))
+            using (var package = new ZipArchive(stream, ZipArchiveMode.Read))
             {
                 var names = new HashSet<string>(StringComparer.Ordinal);
                 foreach (ZipArchiveEntry entry in package.Entries)
@@ -199,11 +197,11 @@ internal static class DrawingSetup
     private static bool EqualFile(string first, string second)
     {
         using (SHA256 hash = SHA256.Create())
-        using (FileStream first_file = File.OpenRead(first))
-        using (FileStream second_file = File.OpenRead(second))
-            return first_file.Length == second_file.Length &&
-                Convert.ToBase64String(hash.ComputeHash(first_file)) ==
-                Convert.ToBase64String(hash.ComputeHash(second_file));
+        using (FileStream firstFile = File.OpenRead(first))
+        using (FileStream secondFile = File.OpenRead(second))
+            return firstFile.Length == secondFile.Length &&
+                Convert.ToBase64String(hash.ComputeHash(firstFile)) ==
+                Convert.ToBase64String(hash.ComputeHash(secondFile));
     }
 
     private static IEnumerable<string> ShortcutFolders()
@@ -221,15 +219,15 @@ internal static class DrawingSetup
         object link = null;
         try
         {
-            link = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
+            link = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod,
                 null, shell, new object[] { Path.Combine(folder, Product + ".lnk") });
-            link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { app });
-            link.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(app) });
-            link.GetType().InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { app + ",0" });
-            link.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Product });
-            link.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
+            link.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { app });
+            link.GetType().InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(app) });
+            link.GetType().InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { app + ",0" });
+            link.GetType().InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { Product });
+            link.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
             // The shortcut's target is read back after Save and must equal app, ignoring case.
-            if (!string.Equals((string)link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, link, null), app, StringComparison.OrdinalIgnoreCase) ||
+            if (!string.Equals((string)link.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, link, null), app, StringComparison.OrdinalIgnoreCase) ||
                 !File.Exists(app))
                 throw new IOException("Uygulama kısayolu doğrulanamadı.");
         }
