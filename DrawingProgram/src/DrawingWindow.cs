@@ -150,11 +150,11 @@ internal sealed class DrawingWindow : Form
                     if (navigation.IsUserInitiated) OpenExternal(navigation.Uri);
                 }
             };
-            browser.CoreWebView2.NewWindowRequested += (host, window) =>
+            browser.CoreWebView2.NewWindowRequested += (host, request) =>
             {
-                window.Handled = true;
-                if (IsDrawing(window.Uri)) browser.CoreWebView2.Navigate(window.Uri);
-                else if (window.IsUserInitiated) OpenExternal(window.Uri);
+                request.Handled = true;
+                if (IsDrawing(request.Uri)) browser.CoreWebView2.Navigate(request.Uri);
+                else if (request.IsUserInitiated) OpenExternal(request.Uri);
             };
             browser.CoreWebView2.Navigate(Home);
             // The tray icon appears only after setup succeeds, which enables hide-on-close.
@@ -162,8 +162,8 @@ internal sealed class DrawingWindow : Form
         }
         catch (WebView2RuntimeNotFoundException)
         {
-            DialogResult choice = MessageBox.Show(this, "Microsoft Edge WebView2 Runtime gerekli. Microsoft’un indirme sayfasını açmak ister misiniz?", Product, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
-            if (choice == DialogResult.Yes) OpenExternal(RuntimeDownload);
+            if (MessageBox.Show(this, "Microsoft Edge WebView2 Runtime gerekli. Microsoft’un indirme sayfasını açmak ister misiniz?", Product, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                OpenExternal(RuntimeDownload);
             Quit();
         }
         catch (Exception)
